@@ -1,0 +1,6 @@
+namespace MPesa
+{
+   class Model
+    {
+    }
+}
