@@ -19,7 +19,7 @@ namespace MPesa
 
 
         public static string mobile;
-        public static bool Notclosed;
+        public static volatile bool Notclosed;
         public static Request request;
         public MpesaIntegration()
         {

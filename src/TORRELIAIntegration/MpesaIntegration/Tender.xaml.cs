@@ -64,7 +64,16 @@ namespace MpesaIntegration
                     return;
                 }
                 obj = service.PostCheckStatus(MPesa.MpesaIntegration.requestParam, requestAPI, "");
-                response = JsonConvert.DeserializeObject<MPesa.Response>(obj.ToString());
+                try
+                {
+                    response = JsonConvert.DeserializeObject<MPesa.Response>(obj.ToString());
+                }
+                catch (Exception ex)
+                {
+                    Service.log("Exception while validating Request ID:::" + ex.Message);
+                    setResultAndClose(false, "IsRedeemable Failed");
+                    return;
+                }
 
                 Service.log("Get Details for Request ID Response::::" + obj.ToString());
                 if (response.status.code == "200")
@@ -189,11 +198,6 @@ namespace MpesaIntegration
         {
             try
             {
-                isClosed = true;
-                if (worker.IsBusy)
-                {
-                    worker.CancelAsync();
-                }
                 Service service = new Service();
                 RequestAPI requestAPI = new RequestAPI();
                 requestAPI.amount = double.Parse(string.IsNullOrEmpty(MPesa.MpesaIntegration.request.Amount) ? "0.0" : MPesa.MpesaIntegration.request.Amount);
@@ -208,6 +212,11 @@ namespace MpesaIntegration
                 Service.log("Get Details for Request ID Response::::" + obj.ToString());
                 if (response.status.code == "200")
                 {
+                    isClosed = true;
+                    if (worker.IsBusy)
+                    {
+                        worker.CancelAsync();
+                    }
                     setResultAndClose(false, response.status.message);
 
                 }
@@ -218,6 +227,7 @@ namespace MpesaIntegration
             }
             catch (Exception ex)
             {
+                isClosed = true;
                 Service.log("Exception while validating Request ID:::" + ex.Message);
                 MessageBox.Show("Could Not connect BrivoBex Loyalty", AppName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 setResultAndClose(false, "IsRedeemable Failed");
