@@ -35,9 +35,9 @@ namespace MPesa
            
             Notclosed = true;
             mobile = request.customer.mobile;
-            Thread th1 = new Thread(showSales);
-            th1.SetApartmentState(ApartmentState.STA);
-            th1.Start();
+            Thread thread = new Thread(showSales);
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
 
             do
             {
@@ -50,9 +50,9 @@ namespace MPesa
         {
 
 
-            Tender window1 = new Tender();
+            Tender tender = new Tender();
             
-            var test = new Window
+            var window = new Window
             {
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 WindowStyle = WindowStyle.None,
@@ -61,13 +61,13 @@ namespace MPesa
                 Height = 450,
                 Width = 400,
                 SizeToContent = SizeToContent.Manual,
-                Content = window1,
+                Content = tender,
                 Focusable = true              
             };
-            test.Activate();
-            test.Focus();
-            test.ShowDialog();
-            res = window1.res;
+            window.Activate();
+            window.Focus();
+            window.ShowDialog();
+            res = tender.res;
             Notclosed = false;
 
         }

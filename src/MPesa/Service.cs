@@ -66,10 +66,10 @@ namespace MPesa
             try
             {
                 var configfileMap = new ConfigurationFileMap(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\MpesaIntegration.config");
-                var config2 = ConfigurationManager.OpenMappedMachineConfiguration(configfileMap);
-                string BaseAddress = config2.AppSettings.Settings["alertURL"].Value;
+                var config = ConfigurationManager.OpenMappedMachineConfiguration(configfileMap);
+                string BaseAddress = config.AppSettings.Settings["alertURL"].Value;
 
-                string url = config2.AppSettings.Settings[request].Value;
+                string url = config.AppSettings.Settings[request].Value;
 
                 return BaseAddress + url;
             }

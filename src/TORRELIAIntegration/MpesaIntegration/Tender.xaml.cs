@@ -17,7 +17,7 @@ namespace MpesaIntegration
     {
         private const string AppName = "MPesa Wallet";
         public JObject res;
-        private bool isLoaded = false;
+        private bool isPaymentInProgress = false;
         BackgroundWorker worker;
         bool isClosed = false;
 
@@ -97,7 +97,7 @@ namespace MpesaIntegration
         {
             if (e.Key == Key.F1 || e.Key == Key.Return)
             {
-                if (isLoaded)
+                if (isPaymentInProgress)
                 {
                     MessageBox.Show("Payment in Progress", AppName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
@@ -109,7 +109,7 @@ namespace MpesaIntegration
             }
             if (e.Key == Key.Escape)
             {
-                if (isLoaded)
+                if (isPaymentInProgress)
                 {
                     btnCancel2_Click(sender, e);
                 }
@@ -151,7 +151,7 @@ namespace MpesaIntegration
                 if (response.status.code == "200")
                 {
                     switchDisplay(response);
-                    isLoaded = true;
+                    isPaymentInProgress = true;
                     if (!worker.IsBusy)
                     {
                         worker.RunWorkerAsync();
