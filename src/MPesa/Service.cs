@@ -109,7 +109,7 @@ namespace MPesa
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                           result = JsonConvert.DeserializeObject<object>(reader.ReadToEnd().ToString());
+                           result = JsonConvert.DeserializeObject<object>(reader.ReadToEnd());
                         }
                     }
                 }
